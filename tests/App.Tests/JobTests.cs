@@ -36,7 +36,13 @@ namespace App.Tests
             // A window closed where it was moved to is placed there next time.
             CoreWebView2 core;
             var second = Second(out core);
-            Ui(delegate { second.Bounds = new Rectangle(60, 70, 1100, 800); second.Close(); return 0; });
+            Ui(delegate
+            {
+                second.WindowState = FormWindowState.Normal;
+                second.Bounds = new Rectangle(60, 70, 1100, 800);
+                second.Close();
+                return 0;
+            });
             Assert.Equal("normal 60 70 1100 800", File.ReadAllText(Path.Combine(DataDir, "window.txt")));
         }
 
@@ -344,7 +350,12 @@ namespace App.Tests
                 Event("backupFailed");
                 Assert.Equal("{\"work\":1}", File.ReadAllText(path));
             }
-            finally { Directory.Delete(path + ".tmp"); File.Delete(path); }
+            finally
+            {
+                Directory.Delete(path + ".tmp");
+                File.Delete(path);
+                Directory.Delete(Path.GetDirectoryName(path));
+            }
         }
 
         [Fact]
