@@ -190,13 +190,13 @@ namespace App.Tests
             Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes(file));
 
             var answered = Answer("Save", Path.Combine(dir, "b.json"));
-            var r = Call(new { cmd = "saveText", name = "b.json", text = "b" });
+            var r = Call(new { cmd = "saveText", name = "b.json", text = "b", dir });
             answered.Wait();
             Assert.Equal("b.json", r["name"]);
             Assert.Equal("b", File.ReadAllText(Path.Combine(dir, "b.json")));
 
             answered = Answer("Cancel");
-            Assert.Equal(false, Call(new { cmd = "saveText", name = "c.json", text = "c" })["ok"]);
+            Assert.Equal(false, Call(new { cmd = "saveText", name = "c.json", text = "c", dir })["ok"]);
             answered.Wait();
             Assert.Equal(new[] { "a.json", "b.json" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
         }
@@ -205,9 +205,9 @@ namespace App.Tests
         public void OpenFile_AsTextAsBase64OrPathsOnly()
         {
             Licensed(true);
-            string file = Path.Combine(Temp(), "a.json");
+            string dir = Temp(), file = Path.Combine(dir, "a.json");
             File.WriteAllBytes(file, Bom.Concat(Encoding.UTF8.GetBytes("{}")).ToArray());
-            foreach (var args in new object[] { new { cmd = "openFile" }, new { cmd = "openFile", binary = true }, new { cmd = "openFile", pathOnly = true } })
+            foreach (var args in new object[] { new { cmd = "openFile", dir }, new { cmd = "openFile", dir, binary = true }, new { cmd = "openFile", dir, pathOnly = true } })
             {
                 var answered = Answer("Open", file);
                 var r = Call(args);
