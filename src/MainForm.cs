@@ -227,7 +227,7 @@ namespace CoreLogger
                     var k = part.Substring(0, i);
                     var v = Uri.UnescapeDataString(part.Substring(i + 1).Replace('+', ' '));
                     if (k == "p") file = v;
-                    else if (k == "w") int.TryParse(v, out max);
+                    else if (k == "w" && !int.TryParse(v, out max)) max = 1600;
                 }
                 max = Math.Max(64, Math.Min(4000, max));
                 PhotoData photo = null;
