@@ -38,6 +38,7 @@ namespace CoreLogger
         private bool allowClose;
         private string holeName;
         private string lastDir;
+        private FormWindowState shownState;   // the state before the window was minimized
 
         // The automatic backup: one autosave file per user and computer, kept in
         // the Autosave folder beside the program, or in the profile when that
@@ -63,6 +64,7 @@ namespace CoreLogger
             {
                 RestoreWindow();
                 FormClosed += delegate { SaveWindow(); };
+                Resize += delegate { if (WindowState != FormWindowState.Minimized) shownState = WindowState; };
             }
             BackColor = Color.FromArgb(0xF4, 0xF5, 0xF2);
             web.Dock = DockStyle.Fill;
@@ -109,7 +111,7 @@ namespace CoreLogger
             {
                 var b = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
                 File.WriteAllText(WindowFile,
-                    (WindowState == FormWindowState.Maximized ? "max" : "normal") + " " +
+                    ((WindowState == FormWindowState.Minimized ? shownState : WindowState) == FormWindowState.Maximized ? "max" : "normal") + " " +
                     b.X + " " + b.Y + " " + b.Width + " " + b.Height);
             }
             catch (Exception) { }
