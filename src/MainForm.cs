@@ -401,22 +401,22 @@ namespace CoreLogger
         {
             object messageId;
             msg.TryGetValue("id", out messageId);
-            var reply2 = new Dictionary<string, object> { { "id", messageId } };
+            var reply = new Dictionary<string, object> { { "id", messageId } };
             string command = Str(msg, "cmd");
             // Without a usable licence only the licence screen's own commands run.
             if (!Licence.Current.Usable && command != "licence" && command != "licenceLoad" && command != "close" && command != "mailto")
             {
-                reply2["ok"] = false;
-                reply2["error"] = "TotalGeo is not licensed on this computer.";
-                if (messageId != null && web.CoreWebView2 != null) web.CoreWebView2.PostWebMessageAsJson(json.Serialize(reply2));
+                reply["ok"] = false;
+                reply["error"] = "TotalGeo is not licensed on this computer.";
+                if (messageId != null && web.CoreWebView2 != null) web.CoreWebView2.PostWebMessageAsJson(json.Serialize(reply));
                 return;
             }
             try
             {
                 switch (command)
                 {
-                    case "reveal": Process.Start("explorer.exe", "/select,\"" + (Str(msg, "path") ?? "").Replace("\"", "") + "\""); reply2["ok"] = true; break;
-                    case "listPhotos": ListPhotos(msg, reply2); break;
+                    case "reveal": Process.Start("explorer.exe", "/select,\"" + (Str(msg, "path") ?? "").Replace("\"", "") + "\""); reply["ok"] = true; break;
+                    case "listPhotos": ListPhotos(msg, reply); break;
                     case "openPhoto":
                     {
                         // Only a photo opens, in its associated viewer.
@@ -424,7 +424,7 @@ namespace CoreLogger
                         if (!IsPhoto(photoPath) || !File.Exists(photoPath)) throw new FileNotFoundException("Photo not found: " + photoPath);
                         var startInfo = new ProcessStartInfo(photoPath) { UseShellExecute = true };
                         Process.Start(startInfo);
-                        reply2["ok"] = true;
+                        reply["ok"] = true;
                         break;
                     }
                     case "openFolder":
@@ -432,7 +432,7 @@ namespace CoreLogger
                         var folderPath = Str(msg, "path");
                         if (folderPath == null || !Directory.Exists(folderPath)) throw new DirectoryNotFoundException("Folder not found: " + folderPath);
                         Process.Start("explorer.exe", "\"" + folderPath + "\"");
-                        reply2["ok"] = true;
+                        reply["ok"] = true;
                         break;
                     }
                     case "mailto":
@@ -442,15 +442,15 @@ namespace CoreLogger
                         if (!System.Text.RegularExpressions.Regex.IsMatch(emailAddress, @"^[^@\s""<>]+@[^@\s""<>]+\.[A-Za-z]{2,}$"))
                             throw new ArgumentException("Not an email address");
                         Process.Start("mailto:" + emailAddress);
-                        reply2["ok"] = true;
+                        reply["ok"] = true;
                         break;
                     }
                     case "licence":
-                        Licence.Fill(reply2, Licence.Current);
-                        reply2["ok"] = true;
+                        Licence.Fill(reply, Licence.Current);
+                        reply["ok"] = true;
                         break;
                     case "licenceLoad":
-                        LoadLicence(msg, reply2);
+                        LoadLicence(msg, reply);
                         break;
                     case "dirty":
                         dirty = Bool(msg, "value");
@@ -463,85 +463,85 @@ namespace CoreLogger
                         catch (Exception ex) { PostEvent("backupFailed", ex.Message); }
                         return;
                     case "backupRead":
-                        reply2["path"] = BackupPath;
-                        reply2["text"] = ReadBackup();
-                        reply2["user"] = Environment.UserName;
-                        reply2["machine"] = Environment.MachineName;
-                        reply2["ok"] = true;
+                        reply["path"] = BackupPath;
+                        reply["text"] = ReadBackup();
+                        reply["user"] = Environment.UserName;
+                        reply["machine"] = Environment.MachineName;
+                        reply["ok"] = true;
                         break;
                     case "saveText":
-                        SaveFile(msg, reply2, new UTF8Encoding(false).GetBytes(Str(msg, "text")));
+                        SaveFile(msg, reply, new UTF8Encoding(false).GetBytes(Str(msg, "text")));
                         break;
                     case "saveBinary":
-                        SaveFile(msg, reply2, Convert.FromBase64String(Str(msg, "base64")));
+                        SaveFile(msg, reply, Convert.FromBase64String(Str(msg, "base64")));
                         break;
                     case "openFile":
-                        OpenFile(msg, reply2);
+                        OpenFile(msg, reply);
                         break;
                     case "pickFolder":
                     {
                         string chosenFolder = PickFolder(Str(msg, "title") ?? "Choose a folder", Str(msg, "dir"));
-                        reply2["ok"] = chosenFolder != null;
-                        reply2["folder"] = chosenFolder;
+                        reply["ok"] = chosenFolder != null;
+                        reply["folder"] = chosenFolder;
                         break;
                     }
                     case "listProject":
-                        ListProject(msg, reply2);
+                        ListProject(msg, reply);
                         break;
                     case "findPrograms":
-                        FindPrograms(reply2);
+                        FindPrograms(reply);
                         break;
                     case "readText":
                     {
                         string filePath = Str(msg, "path");
                         if (File.Exists(filePath))
-                            reply2["text"] = new UTF8Encoding(false).GetString(Files.ReadShared(filePath)).TrimStart('\uFEFF');
-                        try { reply2["folder"] = !string.IsNullOrEmpty(filePath) && Directory.Exists(Path.GetDirectoryName(filePath)); }
-                        catch { reply2["folder"] = false; }
-                        reply2["ok"] = true;
+                            reply["text"] = new UTF8Encoding(false).GetString(Files.ReadShared(filePath)).TrimStart('\uFEFF');
+                        try { reply["folder"] = !string.IsNullOrEmpty(filePath) && Directory.Exists(Path.GetDirectoryName(filePath)); }
+                        catch { reply["folder"] = false; }
+                        reply["ok"] = true;
                         break;
                     }
                     case "makeFolder":
-                        MakeFolder(msg, reply2);
+                        MakeFolder(msg, reply);
                         break;
                     case "backupProgram":
-                        BackupProgram(msg, reply2);
+                        BackupProgram(msg, reply);
                         break;
                     case "writeFiles":
-                        WriteFiles(msg, reply2);
+                        WriteFiles(msg, reply);
                         break;
                     case "existing":
                     {
                         // Which of these names already exist in the folder - the one
                         // thing a browser cannot ask (it cannot see the folder).
-                        string folderName = Str(msg, "folder");
+                        string folder = Str(msg, "folder");
                         var fileNames = new List<object>();
                         foreach (var n in (System.Collections.IEnumerable)msg["names"])
                         {
                             string name = Path.GetFileName(Convert.ToString(n));
-                            if (File.Exists(Path.Combine(folderName, name))) fileNames.Add(name);
+                            if (File.Exists(Path.Combine(folder, name))) fileNames.Add(name);
                         }
-                        reply2["names"] = fileNames;
-                        reply2["ok"] = true;
+                        reply["names"] = fileNames;
+                        reply["ok"] = true;
                         break;
                     }
                     case "finalize":
-                        await FinalizeLog(msg, reply2);
+                        await FinalizeLog(msg, reply);
                         break;
                     default:
-                        reply2["ok"] = false; reply2["error"] = "Unknown command";
+                        reply["ok"] = false; reply["error"] = "Unknown command";
                         break;
                 }
             }
             catch (Exception ex)
             {
-                reply2["ok"] = false;
-                reply2["error"] = ex.Message;
+                reply["ok"] = false;
+                reply["error"] = ex.Message;
             }
-            if (messageId != null && web.CoreWebView2 != null) web.CoreWebView2.PostWebMessageAsJson(json.Serialize(reply2));
-            if (Str(msg, "cmd") == "saveText" || Str(msg, "cmd") == "saveBinary" || Str(msg, "cmd") == "openFile"
-                || Str(msg, "cmd") == "pickFolder" || Str(msg, "cmd") == "writeFiles" || Str(msg, "cmd") == "finalize"
-                || Str(msg, "cmd") == "licenceLoad") RefocusWeb();
+            if (messageId != null && web.CoreWebView2 != null) web.CoreWebView2.PostWebMessageAsJson(json.Serialize(reply));
+            if (command == "saveText" || command == "saveBinary" || command == "openFile"
+                || command == "pickFolder" || command == "writeFiles" || command == "finalize"
+                || command == "licenceLoad") RefocusWeb();
         }
 
         // Settings > Licence > Load a licence file.
