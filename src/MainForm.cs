@@ -310,13 +310,13 @@ namespace CoreLogger
                     }
                     var turn = ExifTurn(img);
                     if (turn != RotateFlipType.RotateNoneFlipNone) bmp.RotateFlip(turn);
-                    using (var out_ = new MemoryStream())
+                    using (var output = new MemoryStream())
                     {
                         var jpg = Array.Find(ImageCodecInfo.GetImageEncoders(), c => c.FormatID == ImageFormat.Jpeg.Guid);
                         var ep = new EncoderParameters(1);
                         ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 85L);
-                        bmp.Save(out_, jpg, ep);
-                        data = out_.ToArray();
+                        bmp.Save(output, jpg, ep);
+                        data = output.ToArray();
                     }
                 }
             }

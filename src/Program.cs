@@ -116,20 +116,20 @@ namespace CoreLogger
                 offset = Math.Max(0L, Math.Min(offset, fs.Length));
                 // Clamps to the bytes left, e.g. offset 250, count 100 on a 300-byte file gives
                 // 50; a negative count gives 0.
-                int count2 = (int)Math.Max(0L, Math.Min((long)count, fs.Length - offset));
-                byte[] data = new byte[count2];
+                int length = (int)Math.Max(0L, Math.Min(count, fs.Length - offset));
+                byte[] data = new byte[length];
                 fs.Position = offset;
                 int done = 0;
-                while (done < count2)
+                while (done < length)
                 {
-                    int n = fs.Read(data, done, count2 - done);
+                    int n = fs.Read(data, done, length - done);
                     // The file can shrink while open because writers are shared in, so a short
                     // read ends the loop.
                     if (n <= 0) break;
                     done += n;
                 }
                 // Trims the buffer so its length always equals the bytes actually read.
-                if (done < count2) Array.Resize(ref data, done);
+                if (done < length) Array.Resize(ref data, done);
                 return data;
             }
         }
