@@ -271,9 +271,8 @@ namespace CoreLogger
                     fileSize = new FileInfo(file).Length;
                     if (rangeOffset >= 0)
                     {
-                        long offset = rangeOffset;
                         int count = Math.Max(0, Math.Min(rangeCount, 256 * 1024 * 1024));
-                        content = await Task.Run(delegate { return Files.ReadRange(file, offset, count); });
+                        content = await Task.Run(delegate { return Files.ReadRange(file, rangeOffset, count); });
                     }
                     else content = await Task.Run(delegate { return Files.ReadShared(file); });
                 }
@@ -422,8 +421,7 @@ namespace CoreLogger
                         // Only a photo opens, in its associated viewer.
                         var photoPath = Str(msg, "path");
                         if (!IsPhoto(photoPath) || !File.Exists(photoPath)) throw new FileNotFoundException("Photo not found: " + photoPath);
-                        var startInfo = new ProcessStartInfo(photoPath) { UseShellExecute = true };
-                        Process.Start(startInfo);
+                        Process.Start(new ProcessStartInfo(photoPath) { UseShellExecute = true });
                         reply["ok"] = true;
                         break;
                     }
@@ -604,8 +602,7 @@ namespace CoreLogger
                 {
                     // Strip a UTF-8 byte-order mark: JavaScript keeps it as an
                     // invisible leading character and JSON.parse then fails.
-                    string text = new UTF8Encoding(false).GetString(data);
-                    reply["text"] = text.TrimStart('\uFEFF');
+                    reply["text"] = new UTF8Encoding(false).GetString(data).TrimStart('\uFEFF');
                 }
                 reply["ok"] = true; reply["path"] = d.FileName; reply["name"] = Path.GetFileName(d.FileName);
             }
@@ -643,8 +640,7 @@ namespace CoreLogger
             printSettings.FooterUri = "";
             printSettings.MarginTop = 0.4; printSettings.MarginBottom = 0.4;
             printSettings.MarginLeft = 0.4; printSettings.MarginRight = 0.4;
-            bool printSucceeded = await web.CoreWebView2.PrintToPdfAsync(pdf, printSettings);
-            if (!printSucceeded)
+            if (!await web.CoreWebView2.PrintToPdfAsync(pdf, printSettings))
                 throw new IOException("The PDF could not be written. If " + Path.GetFileName(pdf) + " is open in a PDF viewer, close it and try again.");
             reply["pdfPath"] = pdf; reply["pdfName"] = Path.GetFileName(pdf);
         }
@@ -974,8 +970,7 @@ namespace CoreLogger
         private void PostEvent(string name, string detail)
         {
             if (web.CoreWebView2 == null) return;
-            var msgEvent = new Dictionary<string, object> { { "event", name }, { "detail", detail } };
-            web.CoreWebView2.PostWebMessageAsJson(json.Serialize(msgEvent));
+            web.CoreWebView2.PostWebMessageAsJson(json.Serialize(new Dictionary<string, object> { { "event", name }, { "detail", detail } }));
         }
 
         // ---- small helpers ----

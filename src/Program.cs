@@ -38,7 +38,7 @@ namespace CoreLogger
             }
             // Registered only after extraction succeeds, so every lookup finds the unpacked files
             // in BinDir; unresolved names fall through as null to the default failure.
-            AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(ResolveFromBin);
+            AppDomain.CurrentDomain.AssemblyResolve += ResolveFromBin;
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Run();
